@@ -19,7 +19,7 @@ namespace PLdiag
             token = "Trying port " + args[0] + Environment.NewLine;
             File.AppendAllText(args[1], token);
 
-            string website = "www.porttarget.example";
+            string website = Environment.GetEnvironmentVariable("PLDIAG_HOST") ?? "www.porttarget.example";
             int port = 0;
             int.TryParse(args[0], out port);
 

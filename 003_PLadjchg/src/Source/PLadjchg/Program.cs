@@ -31,7 +31,7 @@ namespace PLadjchg
             Int32.TryParse(args[0], out tenderArg);
             if (tenderArg == 0)
             {
-                File.WriteAllText(@args[4], "ERROR: Invalid tender type.");
+                File.WriteAllText(@args[5], "ERROR: Invalid tender type.");
                 Environment.Exit(0);
             }
 
@@ -39,7 +39,7 @@ namespace PLadjchg
             Int32.TryParse(args[1], out transArg);
             if (transArg == 0)
             {
-                File.WriteAllText(@args[4], "ERROR: Invalid trans type.");
+                File.WriteAllText(@args[5], "ERROR: Invalid trans type.");
                 Environment.Exit(0);
             }
 
