@@ -27,10 +27,12 @@ public sealed class ProgramTests : IDisposable
         return listener;
     }
 
+    static int PortOf(TcpListener listener) => ((IPEndPoint)listener.LocalEndpoint).Port;
+
     static int FreePort()
     {
         var listener = Listen();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        int port = PortOf(listener);
         listener.Stop();
         return port;
     }
@@ -148,7 +150,7 @@ public sealed class ProgramTests : IDisposable
     public void ATerminalThatNeverAnswers_GivesActionTimeout()
     {
         var listener = Listen();
-        SaveSettings(((IPEndPoint)listener.LocalEndpoint).Port, 1000);
+        SaveSettings(PortOf(listener), 1000);
         Assert.Equal("ERROR: Action Timeout.", Run("PLbatch", "1", "bat.txt"));
         listener.Stop();
     }
@@ -184,7 +186,7 @@ public sealed class ProgramTests : IDisposable
     public void PLdiag_LogsWhetherThePortAnswers()
     {
         var listener = Listen();
-        int open = ((IPEndPoint)listener.LocalEndpoint).Port, closed = FreePort();
+        int open = PortOf(listener), closed = FreePort();
         Environment.SetEnvironmentVariable("PLDIAG_HOST", "127.0.0.1");
         Run("PLdiag", open.ToString(), "diag.log");
         var log = Run("PLdiag", closed.ToString(), "diag.log");

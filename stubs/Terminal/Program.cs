@@ -101,10 +101,7 @@ namespace Terminal
                 {
                     add("ResultCode", "000000");
                     add("ResultTxt", "OK");
-                    add("CreditCount", found.Count(p => Get(p, "TenderType") == "1"));
-                    add("CreditAmount", Sum(found, "1"));
-                    add("DebitCount", found.Count(p => Get(p, "TenderType") == "2"));
-                    add("DebitAmount", Sum(found, "2"));
+                    AddTenderTotals(add, found, 2);
                     add("TransTotal", Sum(found, null));
                 }
             }
@@ -112,13 +109,7 @@ namespace Terminal
             {
                 add("ResultCode", "000000");
                 add("ResultTxt", "OK");
-                string[] tenders = { "Credit", "Debit", "EBT", "Gift", "Loyalty", "Cash", "CHECK" };
-                for (int i = 0; i < tenders.Length; i++)
-                {
-                    string tender = (i + 1).ToString();
-                    add(tenders[i] + "Count", payments.Count(p => Get(p, "TenderType") == tender));
-                    add(tenders[i] + "Amount", Sum(payments, tender));
-                }
+                AddTenderTotals(add, payments, Tenders.Length);
                 add("BatchNum", ++batchNum);
                 add("Timestamp", timestamp);
                 payments.Clear();
@@ -138,6 +129,19 @@ namespace Terminal
                 add("ResultTxt", name == "ManageRequest" ? "NO SIGNATURE" : "UNKNOWN REQUEST");
             }
             return reply;
+        }
+
+        static readonly string[] Tenders = { "Credit", "Debit", "EBT", "Gift", "Loyalty", "Cash", "CHECK" };
+
+        // Count and amount of the payments of each of the first tenders (tender i + 1 is Tenders[i]).
+        static void AddTenderTotals(Action<string, object> add, List<Dictionary<string, string>> list, int tenderCount)
+        {
+            for (int i = 0; i < tenderCount; i++)
+            {
+                string tender = (i + 1).ToString();
+                add(Tenders[i] + "Count", list.Count(p => Get(p, "TenderType") == tender));
+                add(Tenders[i] + "Amount", Sum(list, tender));
+            }
         }
 
         static string Get(Dictionary<string, string> values, string key)
