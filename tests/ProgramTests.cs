@@ -12,6 +12,7 @@ public sealed class ProgramTests : IDisposable
     static readonly string Bin = FindBin();
     readonly string dir = Directory.CreateTempSubdirectory("pltools").FullName;
     Process? terminal;
+    string? locale;
 
     static string FindBin()
     {
@@ -62,6 +63,7 @@ public sealed class ProgramTests : IDisposable
         var start = new ProcessStartInfo("mono") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = dir };
         start.ArgumentList.Add(Path.Combine(Bin, program + ".exe"));
         foreach (var arg in args) start.ArgumentList.Add(arg);
+        if (locale != null) start.Environment["LC_ALL"] = locale;
         using var process = Process.Start(start)!;
         var stderr = process.StandardError.ReadToEndAsync();
         process.StandardOutput.ReadToEnd();
@@ -96,6 +98,8 @@ public sealed class ProgramTests : IDisposable
         Assert.StartsWith("ResultCode: 000000,ResultTxt: OK,RefNum: 1,", result);
         Assert.Contains(",RequestedAmount: 1234,ApprovedAmount: 1234,", result);
         Assert.StartsWith("ResultCode: 000000,", Run("PLcharge", "12", "1", "3.00", "ECR2", "out2.txt"));
+        locale = "de_DE.UTF-8";
+        Assert.Contains(",RequestedAmount: 1234,", Run("PLcharge", "1", "1", "12.34", "ECR3", "out3.txt"));
         Assert.Contains("PaymentRequest TenderType=2 TransType=1 Amount=300 ECRRefNum=ECR2 ExtData=<SignatureCapture>1</SignatureCapture>", TerminalLog());
     }
 
@@ -106,6 +110,8 @@ public sealed class ProgramTests : IDisposable
         var result = Run("PLadjchg", "1", "2", "5.00", "ECR2", "1", "adj.txt");
         Assert.StartsWith("ResultCode: 000000,", result);
         Assert.Contains("ApprovedAmount: 500,", result);
+        locale = "de_DE.UTF-8";
+        Assert.Contains("ApprovedAmount: 1234,", Run("PLadjchg", "1", "2", "12.34", "ECR3", "1", "adj.txt"));
         Assert.Contains("PaymentRequest TenderType=1 TransType=2 Amount=500 OrigRefNum=1 ECRRefNum=ECR2", TerminalLog());
     }
 
@@ -189,8 +195,11 @@ public sealed class ProgramTests : IDisposable
         int open = PortOf(listener), closed = FreePort();
         Environment.SetEnvironmentVariable("PLDIAG_HOST", "127.0.0.1");
         Run("PLdiag", open.ToString(), "diag.log");
-        var log = Run("PLdiag", closed.ToString(), "diag.log");
-        Assert.Equal($"Trying port {open}\nConnection successful\nTrying port {closed}\nConnection refused\n", log);
+        Run("PLdiag", closed.ToString(), "diag.log");
+        Environment.SetEnvironmentVariable("PLDIAG_HOST", "no-such-host.invalid");
+        var log = Run("PLdiag", open.ToString(), "diag.log");
+        Assert.Equal($"Trying port {open}\nConnection successful\nTrying port {closed}\nConnection refused\n" +
+            $"Trying port {open}\nCould not resolve host 'no-such-host.invalid'\n", log);
         listener.Stop();
     }
 }

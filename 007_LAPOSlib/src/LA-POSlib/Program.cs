@@ -75,7 +75,7 @@ namespace PLcharge
             }
             else
             {
-                string inputcents = Convert.ToString(Math.Round(Convert.ToDouble(input) * 100));
+                string inputcents = Convert.ToString(Math.Round(Convert.ToDouble(input, System.Globalization.CultureInfo.InvariantCulture) * 100));
                 pr.Amount = inputcents;
             }
 

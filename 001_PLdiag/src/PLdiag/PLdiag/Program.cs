@@ -29,9 +29,9 @@ namespace PLdiag
 
             bool flag_conn_successful;
             flag_conn_successful = true;
-            IPAddress ipAddress = Dns.GetHostAddresses(website)[0];
             try
             {
+                IPAddress ipAddress = Dns.GetHostAddresses(website)[0];
                 client.Connect(website, port);
             }
 
