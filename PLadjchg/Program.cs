@@ -58,8 +58,7 @@ namespace PLadjchg
             }
             else
             {
-                String myAmount2 = ((Convert.ToString(Math.Round(Convert.ToDouble(myAmount, System.Globalization.CultureInfo.InvariantCulture) * 100))));
-                pg.Amount = myAmount2;
+                pg.Amount = Convert.ToString(Math.Round(Convert.ToDouble(myAmount, System.Globalization.CultureInfo.InvariantCulture) * 100));
             }
 
 

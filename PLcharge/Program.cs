@@ -13,7 +13,7 @@ namespace PLcharge
             if (args.Length < 5)
             {
                 Console.WriteLine("ERROR: Invalid number of parameters.");
-                System.Environment.Exit((int)args.Length);
+                System.Environment.Exit(args.Length);
             }
 
             // Needed so POSLink knows where to load .INI file from.
@@ -75,8 +75,7 @@ namespace PLcharge
             }
             else
             {
-                string inputcents = Convert.ToString(Math.Round(Convert.ToDouble(input, System.Globalization.CultureInfo.InvariantCulture) * 100));
-                pr.Amount = inputcents;
+                pr.Amount = Convert.ToString(Math.Round(Convert.ToDouble(input, System.Globalization.CultureInfo.InvariantCulture) * 100));
             }
 
             // Strip decimal place etc., from amount for VOIDS.
@@ -132,8 +131,7 @@ namespace PLcharge
             //"<SignatureCapture>1</SignatureCapture>"
             if ("Y" == signatureCapture)
             {
-                string temp = pr.ExtData;
-                pr.ExtData = temp + "<SignatureCapture>1</SignatureCapture>";
+                pr.ExtData += "<SignatureCapture>1</SignatureCapture>";
             }
 
             pl.PaymentRequest = pr;

@@ -39,8 +39,7 @@ namespace PLgetsig
             ManageRequest manageRequest = new POSLink.ManageRequest();
 
             manageRequest.TransType = GetSignatureTransType;
-            string stingg = args[0];
-            manageRequest.SigSavePath = stingg;
+            manageRequest.SigSavePath = args[0];
 
             thePOSLink.ManageRequest = manageRequest;
 
@@ -60,10 +59,10 @@ namespace PLgetsig
                          ,"SigFileName: " + mg.SigFileName
                      ); 
 
-                    String bmp_file = mg.SigFileName;
-                    bmp_file += ".jpg";
+                    String jpg_file = mg.SigFileName;
+                    jpg_file += ".jpg";
 
-                    manageRequest.ConvertSigToPic(mg.SigFileName, "JPG", bmp_file);
+                    manageRequest.ConvertSigToPic(mg.SigFileName, "JPG", jpg_file);
                          
 
                 }
